@@ -162,12 +162,22 @@ namespace ShellMonitor.Tests
             form.WindowState = FormWindowState.Minimized;
             Assert.True(PumpUntil(() => !form.Visible));
 
-            // Mono's X11 driver raises Resize while showing a window it still holds as minimized,
-            // so there the first Show Window hides it again and the second one brings it back.
+            Assert.False(OnScreen(form));
+
             ClickTrayItem(form, "Show Window");
-            PumpUntil(() => form.Visible, 500);
-            ClickTrayItem(form, "Show Window");
-            Assert.True(PumpUntil(() => form.Visible && form.WindowState == FormWindowState.Normal));
+
+            Assert.True(PumpUntil(() => OnScreen(form) && form.WindowState == FormWindowState.Normal));
+        }
+
+        // Under Mono, Show on a form that it still holds as minimized raises Resize and so hides the
+        // form again, and WindowState = Normal then maps the window with Visible left false: the X
+        // server tells whether the window is on screen.
+        private static bool OnScreen(Form form)
+        {
+            using var xwininfo = Process.Start(new ProcessStartInfo("xwininfo", "-id " + form.Handle) { UseShellExecute = false, RedirectStandardOutput = true })!;
+            var output = xwininfo.StandardOutput.ReadToEnd();
+            xwininfo.WaitForExit();
+            return output.Contains("Map State: IsViewable");
         }
 
         [Theory]
