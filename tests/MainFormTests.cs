@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Reflection;
-using ShellMonitor;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
