@@ -207,7 +207,8 @@ namespace ShellMonitor.Tests
             if (File.Exists(shortcut)) File.Delete(shortcut);
             Start();
 
-            Assert.True(PumpUntil(() => File.Exists(shortcut)));
+            // The stand-in creates the file before it writes it, so the wait is for its last line.
+            Assert.True(PumpUntil(() => File.Exists(shortcut) && File.ReadAllText(shortcut).Contains("WorkingDirectory=")));
             var text = File.ReadAllText(shortcut);
             Assert.Contains("TargetPath=" + Application.ExecutablePath + "\n", text);
             Assert.Contains("WorkingDirectory=" + AppDir + "\n", text);
