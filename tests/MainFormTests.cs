@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Reflection;
 using Xunit;
+using Timer = System.Windows.Forms.Timer;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -145,7 +146,7 @@ namespace ShellMonitor.Tests
                 var form = Start();
 
                 Assert.Contains("cat_idle.gif not found – using fallback icon", Log);
-                Assert.False(Private<System.Windows.Forms.Timer>(form, "trayAnimTimer").Enabled);
+                Assert.False(Private<Timer>(form, "trayAnimTimer").Enabled);
             }
             finally
             {
@@ -193,8 +194,8 @@ namespace ShellMonitor.Tests
 
             Assert.True(form.IsDisposed);
             Assert.False(trayIcon.Visible);
-            Assert.False(Private<System.Windows.Forms.Timer>(form, "processTimer").Enabled);
-            Assert.False(Private<System.Windows.Forms.Timer>(form, "trayAnimTimer").Enabled);
+            Assert.False(Private<Timer>(form, "processTimer").Enabled);
+            Assert.False(Private<Timer>(form, "trayAnimTimer").Enabled);
         }
     }
 
