@@ -5,6 +5,7 @@ using System.Media;
 using System.Collections.Generic;
 using System.Linq;
 using System.Drawing.Imaging;
+using System.Runtime.InteropServices;
 using Timer = System.Windows.Forms.Timer;
 
 namespace ShellMonitor
@@ -32,6 +33,9 @@ namespace ShellMonitor
         private Timer? trayAnimTimer = null;
         private Timer? processTimer = null;
         private bool isExiting = false;
+
+        [DllImport("user32.dll")]
+        private static extern bool DestroyIcon(IntPtr hIcon);
 
         public MainForm()
         {
@@ -134,7 +138,9 @@ namespace ShellMonitor
             {
                 using (var bmp = new Bitmap(TrayIconPath))
                 {
-                    trayIcon.Icon = Icon.FromHandle(bmp.GetHicon());
+                    IntPtr hIcon = bmp.GetHicon();
+                    trayIcon.Icon = (Icon)Icon.FromHandle(hIcon).Clone();
+                    DestroyIcon(hIcon);
                 }
             }
             else
@@ -171,10 +177,12 @@ namespace ShellMonitor
                         using (var bmp = new Bitmap(img))
                         {
                             // Each frame is scaled to 32x32 for the tray; GetHicon creates a
-                            // native icon handle that Icon.FromHandle does not take ownership of.
+                            // native icon handle that Icon.FromHandle does not take ownership of,
+                            // so the frame keeps an owned copy and the handle is destroyed.
                             using var scaled = new Bitmap(bmp, new Size(32, 32));
                             IntPtr hIcon = scaled.GetHicon();
-                            trayFrames.Add(Icon.FromHandle(hIcon));
+                            trayFrames.Add((Icon)Icon.FromHandle(hIcon).Clone());
+                            DestroyIcon(hIcon);
                         }
                     }
                     if (trayFrames.Count > 0)
